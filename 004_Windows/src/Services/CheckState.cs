@@ -1,0 +1,9 @@
+namespace BraleRa.Windows.Services;
+
+public enum CheckState
+{
+    Pass = 0,
+    Fail = 1,
+    Unknown = 2,
+    Info = 3,
+}
