@@ -7,6 +7,17 @@ using System.Text.Json.Serialization;
 
 namespace BraleRa.Core;
 
+/// <summary>What a relayed request reads and drives on the PC.</summary>
+public interface IRelayTarget
+{
+    string Session { get; }
+    string Name { get; }
+    void Run(string action);
+}
+
+/// <summary>What the phone shows for a PC it reached, or failed to reach, through the relay.</summary>
+public enum PcReading { Off, On, SignedIn, Locked, SignedOut }
+
 /// <summary>A message between the phone and a PC, relayed verbatim by the service.</summary>
 public sealed record RelayFrame(string Id, QrMessage Body);
 

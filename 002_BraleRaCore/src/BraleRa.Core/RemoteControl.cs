@@ -151,12 +151,13 @@ public sealed class RemoteControl
             Store.Upsert(new KnownPc
             {
                 Id = known.Id,
-                Name = candidate.Info.Name,
+                Name = known.Renamed ? known.Name : candidate.Info.Name,
                 Address = address,
                 Port = candidate.Info.Port,
                 Macs = macs,
                 ClientId = known.ClientId,
                 Secret = known.Secret,
+                Renamed = known.Renamed,
             });
         }
     }

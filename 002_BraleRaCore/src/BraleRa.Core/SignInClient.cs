@@ -16,7 +16,7 @@ public sealed class SignInClient(BraleRaClient client)
             address, "/signin/open", new(profile.ClientId), token);
         var response = await SendAsync(address, "/signin/check", profile,
                                        SignInService.CheckScope(profile.ClientId), challenge, token);
-        return response.State switch { "correct" => CredentialCheck.Correct, "wrong" => CredentialCheck.Wrong, _ => CredentialCheck.Unknown };
+        return response.State switch { "correct" => CredentialCheck.Ok, "wrong" => CredentialCheck.WrongPassword, _ => CredentialCheck.Unavailable };
     }
 
     /// <summary>The device's reported sign-in state, or null when it refuses to answer.</summary>
