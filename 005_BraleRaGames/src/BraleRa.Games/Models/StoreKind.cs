@@ -14,3 +14,18 @@ public enum StoreKind
     Ubisoft,
     Custom
 }
+
+public static class StoreKindExtensions
+{
+    /// <summary>The store's name as people know it.</summary>
+    public static string DisplayName(this StoreKind store) => store switch
+    {
+        StoreKind.Steam => "Steam",
+        StoreKind.Xbox => "Xbox",
+        StoreKind.Epic => "Epic Games",
+        StoreKind.Gog => "GOG Galaxy",
+        StoreKind.Ea => "EA app",
+        StoreKind.Ubisoft => "Ubisoft Connect",
+        _ => "Custom",
+    };
+}

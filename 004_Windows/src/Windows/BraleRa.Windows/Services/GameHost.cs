@@ -97,7 +97,7 @@ public sealed class GameHost : IGameHost
         {
             try
             {
-                foreach (var game in await source.ScanAsync())
+                foreach (var game in await source.ScanAsync(CancellationToken.None))
                     found.TryAdd(game.Id, game);
             }
             catch (Exception) { }   // one store failing does not hide the others'

@@ -11,7 +11,7 @@ public sealed class ProcessGameLauncher : IGameLauncher
 {
     public bool Launch(LaunchCommand command)
     {
-        var start = command.Kind != Url
+        var start = command.Kind != LaunchKind.Uri
             ? new ProcessStartInfo(command.Target, command.Arguments ?? string.Empty) { WorkingDirectory = command.WorkingDirectory ?? string.Empty }
             : new ProcessStartInfo(command.Target);
         start.UseShellExecute = true;
