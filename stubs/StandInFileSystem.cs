@@ -1,5 +1,5 @@
-// Stand-in for the Windows file system behind IFileSystem: a drive path such as C:\Games\x.acf is the
-// file C/Games/x.acf under a folder on this machine, and names match without regard to case in patterns.
+// Stand-in for the Windows file system behind IFileSystem: the root of every drive is one folder on this
+// machine, so C:\Games\x.acf is Games/x.acf under it, and names match without regard to case in patterns.
 using BraleRa.Games.Models;
 using BraleRa.Games.Platform;
 
@@ -13,7 +13,7 @@ public sealed class StandInFileSystem(string root) : IFileSystem
     public string Real(string path)
     {
         var normal = WinPath.Normalize(path);
-        return Path.Combine(root, char.ToUpperInvariant(normal[0]).ToString(), normal.Length > 3 ? normal[3..].Replace('\\', '/') : "");
+        return Path.Combine(root, normal.Length > 3 ? normal[3..].Replace('\\', '/') : "");
     }
 
     public bool FileExists(string path) => File.Exists(Real(path));

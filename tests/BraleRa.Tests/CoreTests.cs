@@ -239,3 +239,21 @@ public class ClientErrorTests
         Assert.Equal(2, calls);
     }
 }
+
+public class WakeTests
+{
+    [Fact]
+    public async Task WakeAsync_SendsAMagicPacketForEachMacThatParses()
+    {
+        using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        WakeOnLan.Endpoint = (IPEndPoint)listener.Client.LocalEndPoint!;
+        using var folder = new TempFolder();
+        var phone = new RemoteControl(new KnownPcStore(folder.File("pcs.json")), new BraleRaClient(null));
+
+        await phone.WakeAsync(new KnownPc { Macs = ["not a mac", "00-11-22-33-44-55"] });
+
+        var packet = (await listener.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer;
+        Assert.Equal(MagicPacket.Build("00:11:22:33:44:55"), packet);
+        Assert.Equal(0, listener.Available);
+    }
+}

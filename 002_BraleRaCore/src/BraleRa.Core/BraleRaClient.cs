@@ -100,11 +100,14 @@ public static class WakeOnLan
 {
     public const int Port = 9;
 
+    /// <summary>Where the packets go: the LAN's broadcast address on port 9, unless set to another.</summary>
+    public static IPEndPoint Endpoint { get; set; } = new(IPAddress.Broadcast, Port);
+
     public static async Task SendAsync(IEnumerable<string> macs, CancellationToken cancellationToken = default)
     {
         using var udp = new UdpClient(AddressFamily.InterNetwork) { EnableBroadcast = true };
         foreach (var mac in macs)
             if (MacAddress.TryParse(mac, out var bytes))
-                await udp.SendAsync(MagicPacket.Build(bytes), new IPEndPoint(IPAddress.Broadcast, Port), cancellationToken);
+                await udp.SendAsync(MagicPacket.Build(bytes), Endpoint, cancellationToken);
     }
 }
