@@ -70,7 +70,7 @@ public class PairingTests
     }
 
     [Fact]
-    public async Task PairAsync_RefusesAWrongOrUsedCode()
+    public async Task PairAsync_RefusesAWrongOrUsedCodeAndDropsItAfterTooManyGuesses()
     {
         await using var pc = new AgentFixture();
         var code = pc.Pairing.Create();
@@ -80,6 +80,12 @@ public class PairingTests
         Assert.Equal("unauthorized", error.Error);
         await pc.Phone.PairAsync("127.0.0.1", pc.Host.HttpPort, "Pixel", code);
         await Assert.ThrowsAsync<BraleRaException>(() => pc.Phone.PairAsync("127.0.0.1", pc.Host.HttpPort, "Other", code));
+
+        var next = pc.Pairing.Create();
+        var guess = next == "000000" ? "000001" : "000000";
+        for (var i = 0; i < PairingCodeManager.MaxAttempts; i++)
+            await Assert.ThrowsAsync<BraleRaException>(() => pc.Phone.PairAsync("127.0.0.1", pc.Host.HttpPort, "Guess", guess));
+        await Assert.ThrowsAsync<BraleRaException>(() => pc.Phone.PairAsync("127.0.0.1", pc.Host.HttpPort, "Other", next));
         Assert.Single(pc.Clients.GetAll());
     }
 

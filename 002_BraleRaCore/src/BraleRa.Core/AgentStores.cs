@@ -49,15 +49,17 @@ public sealed class PairedClientStore(string path)
     }
 }
 
-/// <summary>The one pairing code on offer: six digits, for a lifetime, used once.</summary>
+/// <summary>The one pairing code on offer: six digits, for a lifetime, used once, dropped after a few wrong guesses.</summary>
 public sealed class PairingCodeManager(TimeProvider? time = null)
 {
     public static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(5);
+    public const int MaxAttempts = 5;
 
     private readonly TimeProvider _time = time ?? TimeProvider.System;
     private readonly object _lock = new();
     private string? _code;
     private DateTimeOffset _expires;
+    private int _attempts;
 
     /// <summary>A new code, which replaces any code shown before.</summary>
     public string Create()
@@ -66,18 +68,22 @@ public sealed class PairingCodeManager(TimeProvider? time = null)
         {
             _code = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
             _expires = _time.GetUtcNow() + Lifetime;
+            _attempts = 0;
             return _code;
         }
     }
 
-    /// <summary>True when <paramref name="code"/> is the live code; it is then used up.</summary>
+    /// <summary>True when <paramref name="code"/> is the live code; it is then used up, as it is after <see cref="MaxAttempts"/> wrong ones.</summary>
     public bool TryUse(string? code)
     {
         lock (_lock)
         {
             if (_code is null || code is null || _time.GetUtcNow() >= _expires
                 || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(_code), Encoding.ASCII.GetBytes(code)))
+            {
+                if (_code is not null && ++_attempts >= MaxAttempts) _code = null;
                 return false;
+            }
             _code = null;
             return true;
         }

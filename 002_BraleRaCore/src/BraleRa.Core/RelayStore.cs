@@ -50,12 +50,12 @@ public sealed class RelayStore
                 return true;
             if (_settings.Keys.Count(k => k.Id != id) >= MaxKeys)
                 return false;
+            Change(s =>
+            {
+                s.Keys.RemoveAll(k => k.Id == id);
+                s.Keys.Add(new RelayKey { Id = id, Key = key });
+            });
         }
-        Change(s =>
-        {
-            s.Keys.RemoveAll(k => k.Id == id);
-            s.Keys.Add(new RelayKey { Id = id, Key = key });
-        });
         return true;
     }
 
@@ -74,8 +74,8 @@ public sealed class RelayStore
         {
             change(_settings);
             JsonFile.Write(_path, _settings);
+            _changed(Copy());
         }
-        _changed(Copy());
     }
 
     private RelaySettings Copy()
