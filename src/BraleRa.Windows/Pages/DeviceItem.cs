@@ -1,0 +1,3 @@
+namespace BraleRa.Windows.Pages;
+
+public sealed record DeviceItem(string Id, string Name, string PairedText);
