@@ -72,8 +72,8 @@ public static class SignInCrypto
     {
         using var peer = ECDiffieHellman.Create();
         peer.ImportSubjectPublicKeyInfo(peerKey, out _);
-        using var public_ = peer.PublicKey;
-        return own.DeriveRawSecretAgreement(public_);
+        using var publicKey = peer.PublicKey;
+        return own.DeriveRawSecretAgreement(publicKey);
     }
 
     private static byte[] Join(params byte[][] parts)

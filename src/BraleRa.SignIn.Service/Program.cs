@@ -186,8 +186,8 @@ static class EnrollPipe
         {
             switch (line.Split(' '))
             {
-                case ["add", var guid, var script, var key]:
-                    return service.Enroll(guid, System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(script)),
+                case ["add", var guid, var name, var key]:
+                    return service.Enroll(guid, System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(name)),
                         Convert.FromBase64String(key)) ? "ok" : "no";
                 case ["remove", var guid]:
                     {

@@ -56,7 +56,7 @@ public sealed partial class AppServices : IAsyncDisposable
         {
             Host = new AgentHost(Agent);
             Games.Refresh();   // first scan happens in the background, away from the UI thread
-            if (QrAway.Length > 0)
+            if (RelayUrl.Length > 0)
             {
                 Clients.Changed += (_, _) => Task.Run(() => QrHost.ShareAway(Clients.GetAll()));
                 Task.Run(() => QrHost.ShareAway(Clients.GetAll()));
