@@ -104,7 +104,7 @@ public sealed class RelayHandler
             return null;
         var reply = RelayCrypto.Seal(key, RelayCrypto.ReplyScope(request.Nonce),
             new RelayReply(true, _target.Session, _target.Name));
-        var follows = request.Action == "status" ? null : request.Action;
+        var follows = request.Action == PowerActions.Status ? null : request.Action;
         return (reply, follows);
     }
 }

@@ -106,7 +106,7 @@ public sealed class RemoteControl
     {
         try
         {
-            await _client.SendAsync(pc.Address, pc.Port, pc.ClientId, pc.Secret, "status", cancellationToken);
+            await _client.SendAsync(pc.Address, pc.Port, pc.ClientId, pc.Secret, PowerActions.Status, cancellationToken);
             return true;
         }
         catch (BraleRaException)
@@ -119,7 +119,7 @@ public sealed class RemoteControl
     {
         try
         {
-            return (await SendAsync(pc, "status", cancellationToken)).Wifi ?? false;
+            return (await SendAsync(pc, PowerActions.Status, cancellationToken)).Wifi ?? false;
         }
         catch (BraleRaException)
         {

@@ -7,7 +7,7 @@ namespace BraleRa.Core;
 public sealed class SignInClient(BraleRaClient client)
 {
     public TimeSpan RetryDelay { get; init; } = TimeSpan.FromSeconds(1.5);
-    public int Port { get; init; } = 47393;
+    public int Port { get; init; } = Protocol.SignInPort;
 
     /// <summary>Ask the device whether the stored credential is still correct.</summary>
     public async Task<CredentialCheck> CheckAsync(string address, SignInProfile profile, CancellationToken token = default)

@@ -46,7 +46,7 @@ internal static class Installer
         Rule("BraleRa search", "UDP", "47392", App);
         Rule("BraleRa sign-in", "TCP", "47393", Service);
 
-        using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey($@"SOFTWARE\Classes\CLSID\{Clsid}\InprocServer32"))
+        using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(ClassKey + @"\InprocServer32"))
         {
             key.SetValue("", Provider);
             key.SetValue("ThreadingModel", "Apartment");

@@ -38,7 +38,7 @@ public sealed class Service : System.ServiceProcess.ServiceBase
         _cts = new CancellationTokenSource();
         _pipe = new SignInPipe();
         var service = new SignInService(Path.Combine(root.FullName, "phones.json"), _pipe);
-        _http = new AgentHttpServer(SignInService.Paths, service.Handle, IPAddress.Any, 47393,
+        _http = new AgentHttpServer(SignInService.Paths, service.Handle, IPAddress.Any, Protocol.SignInPort,
             NetworkInfo.IsLanAddress);
         _http.Start();
         _pipe.RunAsync(_cts.Token);
@@ -223,10 +223,10 @@ sealed class RelayTarget : IRelayTarget
     {
         switch (action)
         {
-            case "shutdown": Shutdown("/s /f /t 0"); break;
-            case "restart": Shutdown("/r /f /t 0"); break;
-            case "sleep": Suspend(); break;
-            case "lock": Lock(); break;
+            case PowerActions.Shutdown: Shutdown("/s /f /t 0"); break;
+            case PowerActions.Restart: Shutdown("/r /f /t 0"); break;
+            case PowerActions.Sleep: Suspend(); break;
+            case PowerActions.Lock: Lock(); break;
         }
     }
 

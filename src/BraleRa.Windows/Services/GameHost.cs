@@ -38,7 +38,7 @@ public sealed class GameHost : IGameHost
         try
         {
             var file = new FileInfo(path);
-            return file.Exists && file.Length <= 4L * 1024 * 1024 ? File.ReadAllBytes(path) : null;
+            return file.Exists && file.Length <= GameActions.MaxArtBytes ? File.ReadAllBytes(path) : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
