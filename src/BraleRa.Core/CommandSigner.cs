@@ -35,6 +35,8 @@ public static class CommandSigner
         bytes = Array.Empty<byte>();
         if (string.IsNullOrEmpty(value)) return false;
         var buffer = new byte[value.Length];
-        return Convert.TryFromBase64String(value, buffer, out int written) && (bytes = buffer[..written]).Length >= 0;
+        if (!Convert.TryFromBase64String(value, buffer, out int written)) return false;
+        bytes = buffer[..written];
+        return true;
     }
 }

@@ -190,15 +190,9 @@ static class EnrollPipe
                     return service.Enroll(guid, System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(name)),
                         Convert.FromBase64String(key)) ? "ok" : "no";
                 case ["remove", var guid]:
-                    {
-                        var device = service.Remove(guid) | relay.Remove(guid);
-                        return device ? "ok" : "no";
-                    }
+                    return service.Remove(guid) | relay.Remove(guid) ? "ok" : "no";
                 case ["away-add", var guid, var secret]:
-                    {
-                        var ok = relay.Add(guid, Convert.FromBase64String(secret));
-                        return ok ? "ok" : "no";
-                    }
+                    return relay.Add(guid, Convert.FromBase64String(secret)) ? "ok" : "no";
                 case ["away-set", var on]:
                     return SetAway(relay, on == "on");
                 case ["away"]:

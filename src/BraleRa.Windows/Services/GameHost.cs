@@ -64,7 +64,7 @@ public sealed class GameHost : IGameHost
             foreach (var name in apps?.GetSubKeyNames() ?? Array.Empty<string>())
             {
                 using var app = apps!.OpenSubKey(name);
-                if (app?.GetValue("Updating") is int updating and not 0)
+                if (app?.GetValue("Updating") is int and not 0)
                     return new PlayingResponse(Game.MakeId(StoreKind.Steam, name), true);
             }
         }
@@ -89,8 +89,7 @@ public sealed class GameHost : IGameHost
 
     private async Task ScanAsync()
     {
-        var fs = PhysicalFileSystem.Instance;
-        var sources = new ILibrarySource[] { new SteamSource(fs, new WindowsRegistry()) };
+        var sources = new ILibrarySource[] { new SteamSource(PhysicalFileSystem.Instance, new WindowsRegistry()) };
 
         var found = new Dictionary<string, Game>(StringComparer.Ordinal);
         foreach (var source in sources)

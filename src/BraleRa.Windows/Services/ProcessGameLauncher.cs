@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using BraleRa.Games.Models;
 using BraleRa.Games.Platform;
-using static BraleRa.Games.Models.LaunchKind;
 
 namespace BraleRa.Windows.Services;
 

@@ -28,8 +28,7 @@ public sealed class QrHost : IQrHost
 
     public bool EnrollSignIn(string clientId, string name, byte[] key)
     {
-        var b64 = Convert.ToBase64String(key);
-        return Ask($"add {clientId} {Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(name))} {b64}");
+        return Ask($"add {clientId} {Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(name))} {Convert.ToBase64String(key)}");
     }
 
     public bool Remove(string clientId) => Ask($"remove {clientId}");

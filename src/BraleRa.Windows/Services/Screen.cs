@@ -45,7 +45,7 @@ public static class Screen
     private static void Nudge()
     {
         Input[] pair = { Move(1), Move(-1) };   // away AND back, so the cursor does not move
-        SendInput((uint)pair.Length, pair, System.Runtime.InteropServices.Marshal.SizeOf<Input>());
+        SendInput((uint)pair.Length, pair, Marshal.SizeOf<Input>());
     }
 
     private static Input Move(int x) => new() { Type = INPUT_MOUSE, X = x, Flags = MOUSEEVENTF_MOVE };
