@@ -26,7 +26,7 @@ public sealed record CommandRequest(
     [property: JsonPropertyName("sig")] string Sig);
 public sealed record CommandResponse(bool Ok, string Action, string? Detail = null, bool? Wifi = null);
 
-// QR handoff ----------------------------------------------------------------
+// Stored records ------------------------------------------------------------
 
 public sealed class AgentIdentity
 {
